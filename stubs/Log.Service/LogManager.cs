@@ -26,10 +26,7 @@ namespace Log.Service.Manager
         public void Write(string mensaje, LogMessageType tipo)
         {
             var archivo = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Log.Service.log");
-            lock (instancia)
-            {
-                File.AppendAllText(archivo, DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss") + " " + tipo + " " + mensaje + Environment.NewLine);
-            }
+            File.AppendAllText(archivo, DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss") + " " + tipo + " " + mensaje + Environment.NewLine);
         }
     }
 }
