@@ -12,15 +12,16 @@ export MONO_IOMAP=all
 export SMTP_PUERTO=2525 SMTP_USUARIO=modulo@localhost SMTP_PASSWORD=secreto
 tmp=$(mktemp -d)
 export SMTP_MAILDIR=$tmp/Maildir
-# One certificate for localhost, made once and kept out of git: Mono's store picks among several of
-# the same name at random, so a new one each run would fail now and then.
-if [ ! -f tests/tls/cert.pem ]; then
-  mkdir -p tests/tls
+# One certificate for localhost, made once per machine and kept out of git: cert-sync drops the
+# trust of a new certificate that replaces another of the same name in Mono's store.
+tls=$HOME/.cache/modulo-smtp
+if [ ! -f "$tls/cert.pem" ]; then
+  mkdir -p "$tls"
   openssl req -x509 -newkey rsa:2048 -nodes -days 3650 -subj /CN=localhost \
-    -addext subjectAltName=DNS:localhost,IP:127.0.0.1 -keyout tests/tls/key.pem -out tests/tls/cert.pem 2>/dev/null
+    -addext subjectAltName=DNS:localhost,IP:127.0.0.1 -keyout "$tls/key.pem" -out "$tls/cert.pem" 2>/dev/null
 fi
-cert-sync --quiet --user tests/tls/cert.pem
-/usr/bin/python3 tests/smtp_server.py "$SMTP_PUERTO" tests/tls/cert.pem tests/tls/key.pem "$SMTP_MAILDIR" \
+cert-sync --quiet --user "$tls/cert.pem"
+/usr/bin/python3 tests/smtp_server.py "$SMTP_PUERTO" "$tls/cert.pem" "$tls/key.pem" "$SMTP_MAILDIR" \
   "$SMTP_USUARIO" "$SMTP_PASSWORD" &
 servidor=$!
 trap 'kill $servidor || true; rm -rf "$tmp"' EXIT
