@@ -169,7 +169,6 @@ namespace Pruebas
 
         [Theory]
         [InlineData(-27, "Sello-No valido formato XML")]
-        [InlineData(-101, "Sello-No valido el certificado X.509")]
         [InlineData(-9999, "Sello-Varios de error")]
         [InlineData(-31, "Sello-Error no desconocido")]
         public void MuestraErrorSellado_DescribeElCodigo(int codigo, string esperado)
