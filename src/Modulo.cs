@@ -265,11 +265,11 @@ namespace Modulo
         /// <summary>
         /// Returns false with the exception message when the file cannot be opened or is not
         /// well-formed XML. Otherwise it returns false with the collected messages when the schema
-        /// reports errors.
+        /// that the document names in its schema location reports errors.
         /// </summary>
         public bool validateXml(string infile, ref bool m_Success, ref string mDescripcionError)
         {
-            XmlReader reader;
+            XmlReader reader = null;
             try
             {
            
@@ -281,6 +281,7 @@ namespace Modulo
                 // Function will throw exception if failed
                 XmlReaderSettings settings = new XmlReaderSettings();
                 settings.ValidationType = ValidationType.Schema;
+                settings.ValidationFlags |= XmlSchemaValidationFlags.ProcessSchemaLocation;
                 // With a handler attached, schema errors are collected here instead of thrown, and
                 // reading goes on to the end of the document.
                 settings.ValidationEventHandler += new ValidationEventHandler(CFDISettingsValidationEventHandler);
@@ -294,6 +295,8 @@ namespace Modulo
             }
             catch (Exception ex)
             {
+                if (reader != null)
+                    reader.Close();
                 Ok = false;
                 m_Success = Ok;
                 mDescripcionError = ex.Message;

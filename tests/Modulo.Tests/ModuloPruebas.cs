@@ -137,10 +137,14 @@ namespace Pruebas
         [Theory]
         [InlineData("<a xmlns:xsi='http://www.w3.org/2001/XMLSchema-instance' " +
             "xmlns:xs='http://www.w3.org/2001/XMLSchema' xsi:type='xs:int'>abc</a>", "'abc'")]
+        [InlineData("<a xmlns:xsi='http://www.w3.org/2001/XMLSchema-instance' " +
+            "xsi:noNamespaceSchemaLocation='esquema.xsd'>x</a>", "'x'")]
         [InlineData("<a><b></a>", "")]
         [InlineData(null, "")]
         public void ValidateXml_ErroresDevuelvenFalsoConMensaje(string contenido, string fragmento)
         {
+            Archivo("esquema.xsd", Encoding.UTF8.GetBytes("<xs:schema xmlns:xs='http://www.w3.org/2001/XMLSchema'>" +
+                "<xs:element name='a' type='xs:int'/></xs:schema>"));
             var ruta = contenido == null ? Path.Combine(carpeta, "falta.xml")
                 : Archivo("a.xml", Encoding.UTF8.GetBytes(contenido));
             bool exito = true;
