@@ -549,17 +549,25 @@ namespace Modulo
             byte[] buffer = new byte[5];
             if (File.Exists(srcFile))
             {
-                FileStream file = new FileStream(srcFile, FileMode.Open);
-                // In a file shorter than five bytes the unread positions stay zero.
-                file.Read(buffer, 0, 5);
-                file.Close();
+                FileStream file = new FileStream(srcFile, FileMode.Open, FileAccess.Read);
+                try
+                {
+                    // In a file shorter than five bytes the unread positions stay zero.
+                    file.Read(buffer, 0, 5);
+                }
+                finally
+                {
+                    file.Close();
+                }
 
                 if (buffer[0] == 0xef && buffer[1] == 0xbb && buffer[2] == 0xbf)
                     enc = Encoding.UTF8;
                 else if (buffer[0] == 0xfe && buffer[1] == 0xff)
+                    enc = Encoding.BigEndianUnicode;
+                else if (buffer[0] == 0xff && buffer[1] == 0xfe)
                     enc = Encoding.Unicode;
                 else if (buffer[0] == 0 && buffer[1] == 0 && buffer[2] == 0xfe && buffer[3] == 0xff)
-                    enc = Encoding.UTF32;
+                    enc = new UTF32Encoding(true, true);
                 else if (buffer[0] == 0x2b && buffer[1] == 0x2f && buffer[2] == 0x76)
                     enc = Encoding.UTF7;
             }

@@ -231,8 +231,8 @@ namespace Pruebas
 
         [Theory]
         [InlineData(new byte[] { 0xEF, 0xBB, 0xBF, 0x61 }, 65001)]
-        [InlineData(new byte[] { 0xFE, 0xFF, 0, 0x61 }, 1200)]
-        [InlineData(new byte[] { 0, 0, 0xFE, 0xFF }, 12000)]
+        [InlineData(new byte[] { 0xFE, 0xFF, 0, 0x61 }, 1201)]
+        [InlineData(new byte[] { 0, 0, 0xFE, 0xFF }, 12001)]
         [InlineData(new byte[] { 0x2B, 0x2F, 0x76, 0x38 }, 65000)]
         [InlineData(new byte[] { 0x61, 0x62 }, 0)]
         [InlineData(null, 0)]
