@@ -196,6 +196,8 @@ namespace Modulo
             // Parse sits outside the try, so malformed request XML throws to the caller instead of
             // coming back as a message.
             xml = XElement.Parse(cadenacfdi);
+            MailMessage mcorreo = null;
+            SmtpClient servidorMail = null;
             try
             {
                 if (xml.Element("ACCION") != null)
@@ -221,7 +223,7 @@ namespace Modulo
 
 
                 //Enviar correo
-                MailMessage mcorreo = new MailMessage();
+                mcorreo = new MailMessage();
                 mcorreo.From = new MailAddress(mUser);
                 mcorreo.Subject = mAsunto;
                 mcorreo.To.Add(mCuenta);
@@ -239,7 +241,7 @@ namespace Modulo
                 }
 
                 mcorreo.Body = mMensaje;
-                SmtpClient servidorMail = new SmtpClient();
+                servidorMail = new SmtpClient();
                 servidorMail.Host = mSmtp;
                 // The port must parse as an Int16. An empty, non-numeric or out-of-range value
                 // throws and is returned as the error text.
@@ -258,6 +260,13 @@ namespace Modulo
                 Ok = false;
                 OkRef = ex.Message;
                 RxMLs = OkRef;
+            }
+            finally
+            {
+                if (mcorreo != null)
+                    mcorreo.Dispose();
+                if (servidorMail != null)
+                    servidorMail.Dispose();
             }
             return RxMLs;
         }
@@ -323,12 +332,13 @@ namespace Modulo
             {
                 throw new ArgumentNullException("Image File Name Cannot be Null or Empty", "ImageFilePath");
             }
+            FileStream fs = null;
             try
             {
                 byte[] img = new byte[0];
                 FileInfo fInfo = new FileInfo(ImageFilePath);
                 long imgLength = fInfo.Length;
-                FileStream fs = new FileStream(ImageFilePath, FileMode.Open, FileAccess.Read);
+                fs = new FileStream(ImageFilePath, FileMode.Open, FileAccess.Read);
                 BinaryReader br = new BinaryReader(fs);
                 // Reads the whole file at once, so files larger than Int32.MaxValue bytes cannot
                 // be read.
@@ -341,6 +351,8 @@ namespace Modulo
             }
             catch (Exception)
             {
+                if (fs != null)
+                    fs.Close();
                 return null;
             }
         }
@@ -516,10 +528,11 @@ namespace Modulo
         
         public void ConstruirArchivoTexto(string fileName, string data, ref string mDescripcionError)
         {
+            FileStream fstream = null;
             try
             {
                 //Si existe el archivo entonces se sobre escribira el archivo
-                FileStream fstream = new FileStream(fileName, FileMode.Create, FileAccess.Write);
+                fstream = new FileStream(fileName, FileMode.Create, FileAccess.Write);
                 // Encoding.UTF8 writes a byte order mark at the start of the file.
                 StreamWriter fwrite = new StreamWriter(fstream, Encoding.UTF8);
                 fwrite.Write(data);
@@ -528,6 +541,8 @@ namespace Modulo
             }
             catch (Exception ex)
             {
+                if (fstream != null)
+                    fstream.Close();
 
                 // Errors are reported only through mDescripcionError. A successful write does not
                 // clear it.
@@ -578,12 +593,18 @@ namespace Modulo
         {
             // false suppresses the byte order mark, so the file starts directly with the data.
             UTF8Encoding win1252 = new UTF8Encoding(false);
-            // There is no try here, so I/O errors reach the caller.
+            // There is no catch here, so I/O errors reach the caller.
             FileStream fstream = new FileStream(fileName, FileMode.Create, FileAccess.Write);
-            StreamWriter fwrite = new StreamWriter(fstream, win1252);
-            fwrite.Write(data);
-            fwrite.Close();
-            fstream.Close();	 
+            try
+            {
+                StreamWriter fwrite = new StreamWriter(fstream, win1252);
+                fwrite.Write(data);
+                fwrite.Close();
+            }
+            finally
+            {
+                fstream.Close();
+            }
             
         }
 
