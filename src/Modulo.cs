@@ -592,12 +592,12 @@ namespace Modulo
         public void ConstruirArchivoTextoSinBom(string fileName, string data)
         {
             // false suppresses the byte order mark, so the file starts directly with the data.
-            UTF8Encoding win1252 = new UTF8Encoding(false);
+            UTF8Encoding utf8SinBom = new UTF8Encoding(false);
             // There is no catch here, so I/O errors reach the caller.
             FileStream fstream = new FileStream(fileName, FileMode.Create, FileAccess.Write);
             try
             {
-                StreamWriter fwrite = new StreamWriter(fstream, win1252);
+                StreamWriter fwrite = new StreamWriter(fstream, utf8SinBom);
                 fwrite.Write(data);
                 fwrite.Close();
             }
