@@ -479,14 +479,14 @@ namespace Modulo
 
         public void GuardarCFDIConAddenda(string sRutaXml, string mRutaArchivoAddenda, string CFDI, ref string mDescripcionError)
         {
-            String StrAddenda, StrCFDIModificado, StrCFDIConAddenda,canceloUuid;
+            String StrAddenda, StrCFDIModificado, StrCFDIConAddenda,StrUuid;
 
             // Skips the six characters of `UUID="` so the next 36 characters, the length of a
             // hyphenated UUID, are taken as the value. The first "UUID" in CFDI is used, so it
             // must be that attribute and must be followed by at least 36 characters.
             int startIndex = CFDI.IndexOf("UUID") + 6; 
 
-            canceloUuid = CFDI.Substring(startIndex, 36);
+            StrUuid = CFDI.Substring(startIndex, 36);
 
             if (mRutaArchivoAddenda != "")
             {
@@ -497,7 +497,7 @@ namespace Modulo
 
                 // Every "ReemplazarUUID" placeholder in the addenda file becomes the UUID taken
                 // from the CFDI.
-                StrAddenda = StrAddenda.Replace("ReemplazarUUID", canceloUuid);
+                StrAddenda = StrAddenda.Replace("ReemplazarUUID", StrUuid);
                 // Addenda text that already has its own `<cfdi:Addenda>` wrapper is used as is.
                 // Otherwise it is wrapped here.
                 if (StrAddenda.IndexOf("<cfdi:Addenda>") >= 0)
