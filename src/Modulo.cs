@@ -28,7 +28,7 @@ namespace Modulo
             XElement xml = XElement.Parse(cadenacfdi);
             //Aqui inicializo las variables
             if (xml.Element("IDSESION") != null)
-                mIDsesion = xml.Element("IDSESION").Value.ToString();
+                mIDsesion = xml.Element("IDSESION").Value;
             if (xml.Element("ACCION") != null)
                 mAccion = xml.Element("ACCION").Value;
             if (xml.Element("USUARIO") != null)
@@ -248,7 +248,7 @@ namespace Modulo
                 servidorMail.Port = Convert.ToInt16(mPuerto);
                 // SSL is always requested. Servers that only accept plain SMTP fail here.
                 servidorMail.EnableSsl = true;
-                servidorMail.Credentials = new System.Net.NetworkCredential(mUser, mPwd);
+                servidorMail.Credentials = new NetworkCredential(mUser, mPwd);
                 servidorMail.Send(mcorreo);
 
                 // Callers tell success from failure by this exact text. On failure the exception
